@@ -62,6 +62,11 @@ public class FixerTests : IDisposable
             t.Methods.Add(run);
         }
 
+        return Write(mod);
+    }
+
+    static byte[] Write(ModuleDefinition mod)
+    {
         var ms = new MemoryStream();
         mod.Write(ms);
         return ms.ToArray();
@@ -140,9 +145,7 @@ public class FixerTests : IDisposable
         Assert.True(Fixer.NeedsPatch(mod));
 
         Fixer.Apply(mod, ModuleDefinition.ReadModule(GamePath));
-        var ms = new MemoryStream();
-        mod.Write(ms);
-        Assert.False(Fixer.NeedsPatch(Read(ms.ToArray())));
+        Assert.False(Fixer.NeedsPatch(Read(Write(mod))));
     }
 
     [Fact]
