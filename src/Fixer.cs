@@ -45,11 +45,11 @@ public static class Fixer
     /// True when the module still resolves DunGen types through Assembly-CSharp rather than through
     /// a DunGen assembly.
     /// </summary>
-    static bool DoorNeedsFix(ModuleDefinition mod) => mod.GetTypeReferences()
+    static bool DunGenNeedsFix(ModuleDefinition mod) => mod.GetTypeReferences()
         .Any(t => t.Namespace == "DunGen" && t.Scope is AssemblyNameReference a && a.Name == "Assembly-CSharp");
 
-    public static bool NeedsPatch(ModuleDefinition mod) => DoorNeedsFix(mod) ||
-                                                           mod.GetMemberReferences().OfType<MethodReference>().Any(IsOld);
+    public static bool NeedsPatch(ModuleDefinition mod) => DunGenNeedsFix(mod) ||
+                                                             mod.GetMemberReferences().OfType<MethodReference>().Any(IsOld);
 
     public static List<string> Apply(ModuleDefinition mod, ModuleDefinition game)
     {
@@ -120,8 +120,8 @@ public static class Fixer
             log.Add($"patched {type.FullName}::{method.Name}");
         }
 
-        int doors = 0;
-        if (DoorNeedsFix(mod))
+        int dunGenTypes = 0;
+        if (DunGenNeedsFix(mod))
         {
             var r = mod.AssemblyReferences.FirstOrDefault(a => a.Name == "DunGen");
             if (r == null)
@@ -137,11 +137,11 @@ public static class Fixer
                          .ToList())
             {
                 t.Scope = r;
-                doors++;
+                dunGenTypes++;
             }
         }
 
-        log.Add($"KillPlayer:{kills} HasLineOfSight:{los} DropAll:{drops} ctor:{ctors} DunGen types:{doors}");
+        log.Add($"KillPlayer:{kills} HasLineOfSight:{los} DropAll:{drops} ctor:{ctors} DunGen types:{dunGenTypes}");
         return log;
     }
 
