@@ -82,18 +82,18 @@ public static class Fixer
                 if (ins.Operand is not MethodReference op || !IsOld(op)) continue;
                 if (op.Name == "KillPlayer" && newKill != null)
                 {
-                    var first = il.Create(ins.OpCode, newKill);
+                    var call = il.Create(ins.OpCode, newKill);
                     ins.OpCode = OpCodes.Ldc_I4_0;
                     ins.Operand = null;
-                    il.InsertAfter(ins, first);
+                    il.InsertAfter(ins, call);
                     kills++;
                 }
                 else if (op.Name == "HasLineOfSightToPosition" && newLos != null)
                 {
-                    var first = il.Create(ins.OpCode, newLos);
+                    var call = il.Create(ins.OpCode, newLos);
                     ins.OpCode = OpCodes.Ldc_I4_M1;
                     ins.Operand = null;
-                    il.InsertAfter(ins, first);
+                    il.InsertAfter(ins, call);
                     los++;
                 }
                 else if (op.Name == "DropAllHeldItemsServerRpc" && newDrop != null)
