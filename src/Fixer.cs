@@ -58,8 +58,8 @@ public static class Fixer
         var rarity = game.GetType("SpawnableEnemyWithRarity");
         // Returns null when the type or method is absent in the game; each rewrite below is then
         // skipped rather than emitting a broken reference.
-        MethodReference Find(TypeDefinition? t, Func<MethodDefinition, bool> f) =>
-            (t?.Methods.FirstOrDefault(f) is { } m ? mod.ImportReference(m) : null)!;
+        MethodReference? Find(TypeDefinition? t, Func<MethodDefinition, bool> f) =>
+            t?.Methods.FirstOrDefault(f) is { } m ? mod.ImportReference(m) : null;
         var newKill = Find(pcb, m => m.Name == "KillPlayer" && m.Parameters.Count == 6);
         var newLos = Find(pcb, m => m.Name == "HasLineOfSightToPosition" && m.Parameters.Count == 5);
         var newDrop = Find(pcb, m => m.Name == "DropAllHeldItemsAndSyncNonexact" && m.Parameters.Count == 0);
@@ -160,12 +160,12 @@ public static class Fixer
         if (!NeedsPatch(mod)) return new List<string>();
         using var game = ModuleDefinition.ReadModule(assemblyCSharpPath,
             new ReaderParameters { AssemblyResolver = resolver, ReadingMode = ReadingMode.Deferred });
-        var w = Apply(mod, game);
+        var applied = Apply(mod, game);
         // Writing to a temporary file first keeps the original intact if Write throws partway.
         var tmp = path + ".fixtmp";
         mod.Write(tmp);
         File.Copy(tmp, path, true);
         File.Delete(tmp);
-        return w;
+        return applied;
     }
 }
